@@ -10,7 +10,6 @@ using WF = System.Windows.Forms;
 using System.Threading;
 using System.Diagnostics;
 using System.Management;
-using RPCNSWebSckLib;
 using Newtonsoft.Json;
 using System.Globalization;
 using Newtonsoft.Json.Linq;
@@ -1243,8 +1242,8 @@ namespace RPCViewerDnDUtility.CommonClasses
                 if (bytesRead == 0)
                 {
                     fileStream.Dispose();
-                    byte[] byteToSend = System.BitConverter.GetBytes(0);
-                    SocketCommunication.GetInstance.Send(byteToSend, 4, true);
+                    byte[] byteToSendEmpty = System.BitConverter.GetBytes(0);
+                    SocketCommunication.GetInstance.Send(byteToSendEmpty, 4, true);
                     return IsSucess;
                 }
 

@@ -24,7 +24,7 @@ namespace RPCViewerDnDUtility.CommonClasses
     /// Wraps one websocket-sharp connection and buffers incoming frames into separate binary and
     /// text queues that callers poll.
     /// </summary>
-    public class RPCWebSocketClient
+    public class RPCNinjaWebSocketClient
     {
         WebSocket ws;
         object _handle;
@@ -60,7 +60,7 @@ namespace RPCViewerDnDUtility.CommonClasses
             }
             return false;
         }
-        public RPCWebSocketClient(string url, string urlProxy, string usernameProxy, string passwordProxy, bool broker = false)
+        public RPCNinjaWebSocketClient(string url, string urlProxy, string usernameProxy, string passwordProxy, bool broker = false)
         {     
             // Allows TLS 1.0, 1.1 and 1.2 together so the handshake can settle on whichever
             // version the relay supports.
@@ -117,7 +117,7 @@ namespace RPCViewerDnDUtility.CommonClasses
         /// </summary>
         private void Ws_OnMessage(object sender, MessageEventArgs e)
         {
-            if (e.Type == Opcode.Binary)
+            if (e.IsBinary)
             {
                 // The queue is already thread-safe; the lock also keeps logging and enqueueing in
                 // one step per frame.
@@ -147,7 +147,7 @@ namespace RPCViewerDnDUtility.CommonClasses
                     }
                 }
             }
-            else if (e.Type == Opcode.Text)
+            else if (e.IsText)
             {
                 RPCViewerDnDLog.WriteLogFile("msg : " + e.Data);
                 // This is a plain substring match on the serialized JSON, so it depends on the
@@ -293,9 +293,9 @@ namespace RPCViewerDnDUtility.CommonClasses
             }
             // A failed send is retried once, and only a second failure throws a SocketException; a
             // null payload returns false instead.
-            if (ws.Send(strData)==false)
+            if (!TrySend(() => ws.Send(strData)))
             {
-                if (!ws.Send(strData))
+                if (!TrySend(() => ws.Send(strData)))
                 {
                     RPCViewerDnDLog.WriteLogFile("String Send Failed... readyState of socket is "+ws.ReadyState);                                       
                     throw new System.Net.Sockets.SocketException();                    
@@ -320,9 +320,9 @@ namespace RPCViewerDnDUtility.CommonClasses
                 return false;
             }
             // Same single-retry rule as the string overload.
-            if (ws.Send(byteData)==false)
+            if (!TrySend(() => ws.Send(byteData)))
             {
-                if (!ws.Send(byteData))
+                if (!TrySend(() => ws.Send(byteData)))
                 {
                    RPCViewerDnDLog.WriteLogFile("Bytes Send Failed... readyState of socket is " + ws.ReadyState);                    
                    throw new System.Net.Sockets.SocketException();                    
@@ -331,6 +331,23 @@ namespace RPCViewerDnDUtility.CommonClasses
             }
             return true;
         }
+        /// <summary>
+        /// websocket-sharp's Send throws InvalidOperationException when the connection is not
+        /// open; that counts as one failed send.
+        /// </summary>
+        private bool TrySend(Action send)
+        {
+            try
+            {
+                send();
+                return true;
+            }
+            catch (InvalidOperationException)
+            {
+                return false;
+            }
+        }
+
         public void CloseConnection()
         {
             ws.Close();
