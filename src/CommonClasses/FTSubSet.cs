@@ -580,6 +580,7 @@ namespace RPCViewerDnDUtility.CommonClasses
                     {
                         FileInfo fileInfo = new FileInfo(strPath);
                         long fileLength = fileInfo.Length;
+                        BInstance.UpdateProgress(strPath, fileLength, fileLength, stopwatch.Elapsed);
                     }
                     catch (Exception ex)
                     {
@@ -874,6 +875,7 @@ namespace RPCViewerDnDUtility.CommonClasses
 
                     ++blockCount;
                     offset += bytesRead;
+                    BInstance.UpdateProgress(strSourceFilePath, bytesRead, item, stopwatch.Elapsed);
                     V2Htransfer_size = offset;
 
                     if (bBigChuckTransfer)
@@ -977,6 +979,7 @@ namespace RPCViewerDnDUtility.CommonClasses
                         }
                         ++blockCount;
                         offset += bytesRead;
+                        BInstance.UpdateProgress(strSourceFilePath, bytesRead, item, stopwatch.Elapsed);
                         V2Htransfer_size = offset;
                         if (bBigChuckTransfer)
                         {
@@ -1280,6 +1283,7 @@ namespace RPCViewerDnDUtility.CommonClasses
                     }
                     ++blockCount;
                     offset += bytesRead;
+                    BInstance.UpdateProgress(strResumeFilePath, bytesRead, item, stopwatch.Elapsed);
                     Array.Clear(fileContents, 0, fileContents.Length);
 
                     #region Big Chuck Ack Counter Increment
@@ -1374,6 +1378,7 @@ namespace RPCViewerDnDUtility.CommonClasses
                         }
                         ++blockCount;
                         offset += bytesRead;
+                        BInstance.UpdateProgress(strResumeFilePath, bytesRead, item, stopwatch.Elapsed);
                         if (bBigChuckTransfer)
                         {
                             ++AckCounter;
