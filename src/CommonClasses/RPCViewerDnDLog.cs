@@ -11,7 +11,7 @@ namespace RPCViewerDnDUtility.CommonClasses
     /// </summary>
     public static class RPCViewerDnDLog
     {
-        public const string LogFileName = "RPCViewerDnDUtility.log";
+        private const string LogFileName = "RPCViewerDnDUtility.log";
         private static readonly object _lockLogFile = new object();
 
         public static void WriteLogFile(string strMessage)
