@@ -307,6 +307,10 @@ IntPtr hWnd,
 
                     if (!IsLanConnSuccess)
                     {
+                        if (sListener != null)
+                        {
+                            sListener.Close();
+                        }
                         RPCViewerDnDLog.WriteLogFile("Initiator Connection Failed by LAN");
                         Thread.Sleep(500);
                         RPCViewerDnDLog.WriteLogFile("FT-Initiator : Connection trying through TCP.");
@@ -372,6 +376,10 @@ IntPtr hWnd,
                 {
                     SendFTLogSessionID();//Ask Session ID From Host
                 }
+            }
+            else
+            {
+                return;
             }
 
            
@@ -1106,6 +1114,7 @@ IntPtr hWnd,
                 catch (Exception e)
                 {
                     RPCViewerDnDLog.WriteLogFile(" @E InitiateBackupFromHost Exception : " + e.ToString());
+                    res = false;
                 }
             } while (retry);
 
@@ -1625,6 +1634,10 @@ IntPtr hWnd,
                                 }
                                 catch (Exception ex)
                                 {
+                                    if (retry)
+                                    {
+                                        throw;
+                                    }
                                     retry = true;
                                 }
                             } while (retry);
@@ -1650,6 +1663,10 @@ IntPtr hWnd,
                                 }
                                 catch (Exception ex)
                                 {
+                                    if (retry)
+                                    {
+                                        throw;
+                                    }
                                     retry = true;
                                 }
                             } while (retry);
@@ -2325,8 +2342,8 @@ HttpUtility.UrlEncode("token_owner") + "=" + HttpUtility.UrlEncode(OwnerTopicID)
                 "&" +
             HttpUtility.UrlEncode("viewer_pt") + "=" + HttpUtility.UrlEncode(viewer_pt) +
                 "&" +
-            HttpUtility.UrlEncode("transfer_type") + "=" + HttpUtility.UrlEncode("DOWNLOAD") + " & " +
-            HttpUtility.UrlEncode("Trasnfer_status ") + "=" + HttpUtility.UrlEncode("SUCCESS");
+            HttpUtility.UrlEncode("transfer_type") + "=" + HttpUtility.UrlEncode("DOWNLOAD") + "&" +
+            HttpUtility.UrlEncode("Trasnfer_status") + "=" + HttpUtility.UrlEncode("SUCCESS");
                 try
                 {
                     System.Net.HttpWebRequest httpWReq = (System.Net.HttpWebRequest)System.Net.WebRequest.Create("https://web1.example/rpcnew/api/v2/filetransfer/logs?" + str);
@@ -2363,6 +2380,7 @@ HttpUtility.UrlEncode("token_owner") + "=" + HttpUtility.UrlEncode(OwnerTopicID)
                         RPCViewerDnDLog.WriteLogFile("Exception while deleting json file [" + e.ToString() + "]");
                     }
                     string stsResponse = new System.IO.StreamReader(hresponse.GetResponseStream()).ReadToEnd();
+                    hresponse.Close();
                     RPCViewerDnDLog.WriteLogFile("UploadFTLog - authResult - [" + stsResponse + "]");
                     JavaScriptSerializer jsSerializerAuth = new JavaScriptSerializer();
                     jsSerializerAuth.MaxJsonLength = Int32.MaxValue;
@@ -2501,8 +2519,8 @@ HttpUtility.UrlEncode("token_owner") + "=" + HttpUtility.UrlEncode(OwnerTopicID)
                 "&" +
             HttpUtility.UrlEncode("viewer_pt") + "=" + HttpUtility.UrlEncode(viewer_pt) +
                 "&" +
-            HttpUtility.UrlEncode("transfer_type") + "=" + HttpUtility.UrlEncode("UPLOAD") + " & " +
-            HttpUtility.UrlEncode("Trasnfer_status ") + "=" + HttpUtility.UrlEncode("SUCCESS");
+            HttpUtility.UrlEncode("transfer_type") + "=" + HttpUtility.UrlEncode("UPLOAD") + "&" +
+            HttpUtility.UrlEncode("Trasnfer_status") + "=" + HttpUtility.UrlEncode("SUCCESS");
                 try
                 {
                     try
@@ -2541,6 +2559,7 @@ HttpUtility.UrlEncode("token_owner") + "=" + HttpUtility.UrlEncode(OwnerTopicID)
                             RPCViewerDnDLog.WriteLogFile("Exception while deleting json file [" + e.ToString() + "]");
                         }
                         string stsResponse = new System.IO.StreamReader(hresponse.GetResponseStream()).ReadToEnd();
+                        hresponse.Close();
                         RPCViewerDnDLog.WriteLogFile("UploadFTLog - authResult - [" + stsResponse + "]");
                         JavaScriptSerializer jsSerializerAuth = new JavaScriptSerializer();
                         jsSerializerAuth.MaxJsonLength = Int32.MaxValue;
@@ -2574,7 +2593,7 @@ HttpUtility.UrlEncode("token_owner") + "=" + HttpUtility.UrlEncode(OwnerTopicID)
                         }
                         RPCViewerDnDLog.WriteLogFile("[ End of UPLOAD FTLOgAPI ]");
                     }
-                    catch (Exception e)
+                    catch (Exception e) when (!(e is WebException))
                     {
                         RPCViewerDnDLog.WriteLogFile("Posting Error :- [" + e.ToString() + "]");
                     }
@@ -2989,7 +3008,7 @@ HttpUtility.UrlEncode("token_owner") + "=" + HttpUtility.UrlEncode(OwnerTopicID)
             {
                 try
                 {
-                    new FileInfo(leftPath) { Attributes = FileAttributes.Normal };
+                    new FileInfo(TempFilepath) { Attributes = FileAttributes.Normal };
                     File.Delete(TempFilepath);
                     RPCViewerDnDLog.WriteLogFile("Temp File deleted successfully H2V");
                 }
@@ -3392,7 +3411,9 @@ HttpUtility.UrlEncode("token_owner") + "=" + HttpUtility.UrlEncode(OwnerTopicID)
                     DnDProgress.Text = string.Empty;
                     DnDFile.Text = string.Empty;
                 });
-                System.Windows.Threading.DispatcherTimer dispatcherTimer = new System.Windows.Threading.DispatcherTimer();
+                // Bound to the window's dispatcher: this runs on a connection thread, whose own
+                // dispatcher never runs.
+                System.Windows.Threading.DispatcherTimer dispatcherTimer = new System.Windows.Threading.DispatcherTimer(DispatcherPriority.Normal, this.Dispatcher);
                 dispatcherTimer.Interval = TimeSpan.FromSeconds(10);
                 dispatcherTimer.Tick += new EventHandler(timer_Tick);
                 dispatcherTimer.Start();
@@ -3635,7 +3656,7 @@ HttpUtility.UrlEncode("token_owner") + "=" + HttpUtility.UrlEncode(OwnerTopicID)
                 proxyPort = init.Read("proxyport", "Proxy Settings");
                 proxyUserName = init.Read("username", "Proxy Settings");
                 proxyPassword = init.Read("password", "Proxy Settings");
-                if ((proxyIp != null) || (proxyIp != string.Empty))
+                if ((proxyIp != null) && (proxyIp != string.Empty))
                 {
                     JSONProxyURL = "http://" + proxyIp + ":" + proxyPort;
                 }
@@ -3668,6 +3689,8 @@ HttpUtility.UrlEncode("token_owner") + "=" + HttpUtility.UrlEncode(OwnerTopicID)
             }
             if (!WSFailed)
             {
+                // Connected in time: the timeout check must not run during the transfer.
+                timer.Dispose();
                 IsWSConnSuccess = true;
                 RPCViewerDnDLog.WriteLogFile("Websocket connection established.");
 

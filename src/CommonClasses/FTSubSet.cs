@@ -139,7 +139,11 @@ namespace RPCViewerDnDUtility.CommonClasses
                 }
             } while (bRetry);
 
-            upload_dataForDragAndDrop(ref m_stopwatch);
+            // A failed connection or a stop while the list was sent leaves nothing to upload.
+            if (!App.abortFT && !App.stopFT)
+            {
+                upload_dataForDragAndDrop(ref m_stopwatch);
+            }
         }
 
         private bool ExecuteWithDelay(ref bool Retry, ref int nRetryCount)
@@ -802,13 +806,14 @@ namespace RPCViewerDnDUtility.CommonClasses
             byte[] file_lmd_byte = Encoding.UTF8.GetBytes(file_lmd);
             int file_lmd_byte_length = file_lmd_byte.Length;
             byte[] file_lmd_byte_length_byte = System.BitConverter.GetBytes(file_lmd_byte_length);
+            FileStream fileStream = null;
             try
             {
                 int allowstop = MainWindow.VersionCheckForAckFix();
                 bool bAckCheck = BInstance.VersionCheckForAckAfter25Chunk();
                 int ACKCounterLog = 1;
                 Stopwatch sw25 = new Stopwatch();
-                FileStream fileStream = new FileStream(strSourceFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                fileStream = new FileStream(strSourceFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 
                 long bufferSize = Math.Min(_bufferSize, fileStream.Length);
                 byte[] fileContents = new byte[bufferSize];
@@ -1139,6 +1144,10 @@ namespace RPCViewerDnDUtility.CommonClasses
             }
             finally
             {
+                if (fileStream != null)
+                {
+                    fileStream.Dispose();
+                }
                 if (IsSucess)
                 {
                     if (BInstance.VersionCheckFor_WEBAPI())
@@ -1225,10 +1234,14 @@ namespace RPCViewerDnDUtility.CommonClasses
             SocketCommunication.GetInstance.Receive(ref seekPos, 8, 0, true);
             long startPos = System.BitConverter.ToInt64(seekPos, 0);
             RPCViewerDnDLog.WriteLogFile("Seek pos : " + startPos);
+            // The host already holds the bytes before its seek position; V2Htransfer_size is 0
+            // again once the failed transfer was logged.
+            offset = (int)startPos;
 
+            FileStream fileStream = null;
             try
             {
-                FileStream fileStream = new FileStream(strResumeFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                fileStream = new FileStream(strResumeFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 long bufferSize = Math.Min(_bufferSize, fileStream.Length);
                 byte[] fileContents = new byte[bufferSize];
                 fileStream.Seek(startPos, SeekOrigin.Begin);
@@ -1249,6 +1262,9 @@ namespace RPCViewerDnDUtility.CommonClasses
                     SocketCommunication.GetInstance.Send(byteToSendEmpty, 4, true);
                     return IsSucess;
                 }
+                // Fewer bytes than the buffer may remain after the seek position, and the chunk
+                // senders send the whole array.
+                Array.Resize(ref fileContents, bytesRead);
 
                 int allowstop = MainWindow.VersionCheckForAckFix();
                 bool bAckCheck = BInstance.VersionCheckForAckAfter25ChunkForResume();
@@ -1516,9 +1532,14 @@ namespace RPCViewerDnDUtility.CommonClasses
                     App.JsonArray.Add(Jsontbl);
                 }
                 RPCViewerDnDLog.WriteLogFile("@E Exception StartFileTransfer [" + strResumeFilePath + "] Exception : [" + e.Message.ToString() + "]");
+                throw;
             }
             finally
             {
+                if (fileStream != null)
+                {
+                    fileStream.Dispose();
+                }
                 if (IsSucess)
                 {
                     RPCViewerDnDLog.WriteLogFile("Finally-InitiateResumeBackup Adding file to App.Json");

@@ -66,7 +66,8 @@ namespace RPCViewerDnDUtility.CommonClasses
             // version the relay supports.
             var securityProtocolType = SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12;
             // This callback is process-wide on ServicePointManager, so every new client replaces
-            // it for all HTTPS traffic in the process.
+            // it for all HTTPS traffic in the process. websocket-sharp does not read it, so the
+            // websocket gets the same callback on its own SSL configuration below.
             ServicePointManager.ServerCertificateValidationCallback = new System.Net.Security.RemoteCertificateValidationCallback(ValidateServerCertificate);
             ws = new WebSocket(url);
             if (ws != null)
@@ -84,6 +85,7 @@ namespace RPCViewerDnDUtility.CommonClasses
                 // Protocols must be set before Connect, because the TLS handshake runs inside
                 // Connect.
                 ws.SslConfiguration.EnabledSslProtocols = securityProtocolType;
+                ws.SslConfiguration.ServerCertificateValidationCallback = ValidateServerCertificate;
                 if (urlProxy != null)
                 {
                     ws.SetProxy(urlProxy, usernameProxy, passwordProxy);

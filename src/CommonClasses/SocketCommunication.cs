@@ -172,10 +172,10 @@ namespace RPCViewerDnDUtility.CommonClasses
                                     }
 
                                     int x = m_lanSock.Receive(ArrToSend, offset, SizeR, SocketFlags.None);
-                                    // A return of zero means the peer closed, and the method
-                                    // returns with the buffer only partly filled and no error.
+                                    // A return of zero means the peer closed before the buffer
+                                    // was filled, which the caller sees as a SocketException.
                                     if (x <= 0)
-                                        return;
+                                        throw new SocketException((int)SocketError.ConnectionReset);
                                     SizeR = SizeR - x;
 
                                 } while (SizeR > 0);
@@ -198,7 +198,7 @@ namespace RPCViewerDnDUtility.CommonClasses
                                     int x = 0;
                                     x = m_lanSock.Receive(ArrToSend, offset, SizeR, SocketFlags.None);
                                     if (x <= 0)
-                                        return;
+                                        throw new SocketException((int)SocketError.ConnectionReset);
 
                                     SizeR -= x;
                                 } while (SizeR > 0);
