@@ -642,7 +642,7 @@ IntPtr hWnd,
         {
             Byte[] bSend = new byte[1];
             RPCViewerDnDLog.WriteLogFile("UserCloseForDragAndDrop Sent-41");
-            bSend[0] = (Byte)41;
+            bSend[0] = 41;
             try
             {
                 SocketCommunication.GetInstance.Send(bSend, 1);
@@ -3520,8 +3520,8 @@ HttpUtility.UrlEncode("token_owner") + "=" + HttpUtility.UrlEncode(OwnerTopicID)
 
         public static int SwapInt32(int v)
         {
-            return (int)(((SwapInt16((short)v) & 0xffff) << 0x10) |
-                         (SwapInt16((short)(v >> 0x10)) & 0xffff));
+            return ((SwapInt16((short)v) & 0xffff) << 0x10) |
+                   (SwapInt16((short)(v >> 0x10)) & 0xffff);
         }
         public static short SwapInt16(short v)
         {
@@ -3788,7 +3788,7 @@ HttpUtility.UrlEncode("token_owner") + "=" + HttpUtility.UrlEncode(OwnerTopicID)
                                     sData = webSock.RecieveDataAsString();
                                 }
                                 RPCViewerDnDLog.WriteLogFile("string data : " + sData);
-                                if (sData == ((int)0x2D).ToString())//Stop
+                                if (sData == 0x2D.ToString())//Stop
                                 {
                                     RPCViewerDnDLog.WriteLogFile("Received 45 - Stop request From Host [V2H - Websocket]");
                                     App.stopFT = true;
